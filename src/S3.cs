@@ -480,23 +480,25 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 
 		public byte[] FileContentsAsByteArray(string path)
         {
-            System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, FileAccess.Read);
-            byte[] data = new byte[fs.Length];
-			int offset = 0 ;
-			// The cast limits files to int range, about 2 GB. Read may return fewer bytes than
-			// asked, so the loop repeats until the whole length is filled.
-			int remaining = (int)fs.Length ;
-			while(remaining > 0)
+			using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, FileAccess.Read))
 			{
-			  int read = fs.Read(data,offset,remaining);
-			  // A zero-byte read before the expected length means the file shrank while it was
-			  // being read.
-			  if (read <= 0)
-				throw new EndOfStreamException(String.Format("End of stream reached. Aborted with {0} bytes left to read", remaining));
-			  remaining -= read;
-			  offset += read;
+				byte[] data = new byte[fs.Length];
+				int offset = 0 ;
+				// The cast limits files to int range, about 2 GB. Read may return fewer bytes than
+				// asked, so the loop repeats until the whole length is filled.
+				int remaining = (int)fs.Length ;
+				while(remaining > 0)
+				{
+				  int read = fs.Read(data,offset,remaining);
+				  // A zero-byte read before the expected length means the file shrank while it was
+				  // being read.
+				  if (read <= 0)
+					throw new EndOfStreamException(String.Format("End of stream reached. Aborted with {0} bytes left to read", remaining));
+				  remaining -= read;
+				  offset += read;
+				}
+				return data;
 			}
-			return data;
         }
 
 		/// <summary>

@@ -41,6 +41,8 @@ namespace S3Tests
 			string path = Path.GetTempFileName();
 			File.WriteAllBytes(path, data);
 			Assert.Equal(data, m_s3.FileContentsAsByteArray(path));
+			// The read must have closed the file: opening it unshared would fail otherwise.
+			new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
 			File.Delete(path);
 		}
 	}
