@@ -47,8 +47,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			DateTime localTime = System.DateTime.Now;
 			// Rebuilds Now field by field, keeping milliseconds and marking the kind as Local so
 			// ToUniversalTime converts it from local time.
-			DateTime olddateTime = new DateTime(localTime.Year,localTime.Month,localTime.Day,localTime.Hour,localTime.Minute,localTime.Second ,localTime.Millisecond,DateTimeKind.Local);
-			return olddateTime;
+			return new DateTime(localTime.Year,localTime.Month,localTime.Day,localTime.Hour,localTime.Minute,localTime.Second ,localTime.Millisecond,DateTimeKind.Local);
 		}
 
 		public string Aws_GetISOtimeStamp(DateTime timeStamp) 
@@ -56,8 +55,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			// Converts to UTC and formats with the invariant culture, so the result does not
 			// depend on the user's regional settings. Example: 2010-03-05 14:07:09.042 local at
 			// UTC+1 becomes "2010-03-05T13:07:09.042Z".
-			string rfcDateTime = timeStamp.ToUniversalTime().ToString(c_sISODateFormat,CultureInfo.InvariantCulture);
-			return rfcDateTime;
+			return timeStamp.ToUniversalTime().ToString(c_sISODateFormat,CultureInfo.InvariantCulture);
 		}
 
 		public string Aws_GetSignature(string operation, DateTime timeStamp)
@@ -67,13 +65,11 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			// timestamp. Each request must pass the same timeStamp to the service that was signed
 			// here, or the signature will not match.
 			string stringToSign = c_sAmazonS3 + operation + Aws_GetISOtimeStamp(timeStamp); 	
-			string sigString;
 			System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 			// HMAC-SHA1 keyed with the UTF-8 bytes of the secret key; the Base64 digest is always
 			// 28 characters.
 			System.Security.Cryptography.HMAC hmac = new System.Security.Cryptography.HMACSHA1 (encoding.GetBytes(m_sSecretAccessKey));	// Initialize the keyed hash object using the secret key as the key
-			sigString = System.Convert.ToBase64String(hmac.ComputeHash(encoding.GetBytes(stringToSign.ToCharArray())));
-			return sigString;
+			return System.Convert.ToBase64String(hmac.ComputeHash(encoding.GetBytes(stringToSign)));
 				
 		}
 
@@ -92,7 +88,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			}
 			catch (System.Web.Services.Protocols.SoapException soapEx)
 			{
-				m_sSoapErrorMessage = soapEx.Message.ToString();
+				m_sSoapErrorMessage = soapEx.Message;
 				m_bSoapError 		= true;
 				createBucketResult 	= null;
 			}
@@ -117,7 +113,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			}
 			catch (System.Web.Services.Protocols.SoapException soapEx)
 			{
-				m_sSoapErrorMessage = soapEx.Message.ToString();
+				m_sSoapErrorMessage = soapEx.Message;
 				m_bSoapError 		= true;
 				bucketStatus		= null;
 			}
@@ -142,7 +138,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			}
 			catch (System.Web.Services.Protocols.SoapException soapEx)
 			{
-				m_sSoapErrorMessage = soapEx.Message.ToString();
+				m_sSoapErrorMessage = soapEx.Message;
 				m_bSoapError 		= true;
 				listAllMyBucketsResult 	= null;
 			}
@@ -170,7 +166,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			}
 			catch (System.Web.Services.Protocols.SoapException soapEx)
 			{
-				m_sSoapErrorMessage = soapEx.Message.ToString();
+				m_sSoapErrorMessage = soapEx.Message;
 				m_bSoapError 		= true;
 				listBucketResult 	= null;
 				m_bucketName 		= null;
@@ -331,7 +327,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			}
 			catch (System.Web.Services.Protocols.SoapException soapEx)
 			{
-				m_sSoapErrorMessage = soapEx.Message.ToString();
+				m_sSoapErrorMessage = soapEx.Message;
 				m_bSoapError 		= true;
 				getResults 			= null;
 			}
@@ -353,7 +349,7 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			}
 			catch (System.Web.Services.Protocols.SoapException soapEx)
 			{
-				m_sSoapErrorMessage = soapEx.Message.ToString();
+				m_sSoapErrorMessage = soapEx.Message;
 				m_bSoapError 		= true;
 				objectStatus 		= null;
 			}
