@@ -507,8 +507,8 @@ namespace EasyUpload.AmazonS3.WindowsApp.DataObjects
 			if(objS3BucketResult.CommonPrefixes != null)
 			{
 				// An empty non-null array gives an index of -1 here.
-				int iCount = objS3BucketResult.CommonPrefixes.Length-1;
-				lastMarker = objS3BucketResult.CommonPrefixes[iCount].Prefix.ToString();
+				int iLastIndex = objS3BucketResult.CommonPrefixes.Length-1;
+				lastMarker = objS3BucketResult.CommonPrefixes[iLastIndex].Prefix.ToString();
 			}
 			return lastMarker;
 		}   
